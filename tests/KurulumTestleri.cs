@@ -5,12 +5,14 @@ using System.Linq;
 using Xunit;
 
 // Runs the built MivariaKur.exe under mono in a fresh HOME and TMPDIR and reads what the run leaves.
-public class KurulumTestleri
+public class KurulumTestleri : IDisposable
 {
     static readonly string Kurucu = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
         "../../../../src/bin/Debug/net48/MivariaKur.exe"));
 
     readonly string ev = Directory.CreateTempSubdirectory("mivaria-test-").FullName;
+
+    public void Dispose() => Directory.Delete(ev, true);
 
     string Hedef => Path.Combine(ev, ".local/share/mivaria");
 
