@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 // Runs the built MivariaKur.exe under mono in a fresh HOME and TMPDIR and reads what the run leaves.
