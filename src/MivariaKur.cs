@@ -150,7 +150,7 @@ class MivariaKur
             // counts as answering. Only a timeout or refused connection returns false.
             using (r.GetResponse()) { return true; }
         }
-        catch (WebException we) { return we.Response != null; }
+        catch (WebException we) { using (we.Response) { return we.Response != null; } }
         catch (Exception) { return false; }
     }
 }
